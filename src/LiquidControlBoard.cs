@@ -50,12 +50,11 @@ namespace MPC.BLL.Controller.Liquid.Board
                 _AccumulatorPressure_kPa = value;
                 AccumulatorPressure_UpdateDatetime = DateTime.Now;
                 // Persisting and raising the event run on the thread pool. Subscribers are not
-                // called on the setter's thread, and the event passes the field's value at run
-                // time, which a later set may already have replaced.
+                // called on the setter's thread, and the event passes the value that was set.
                 Task.Run(() =>
                 {
                     DataManager.WriteAccumulatorData(value, AccumulatorPressure_UpdateDatetime);
-                    OnAccumulatorPressureUpdatingEvent?.Invoke(_AccumulatorPressure_kPa);
+                    OnAccumulatorPressureUpdatingEvent?.Invoke(value);
                 });
             }
         }
@@ -1329,6 +1328,12 @@ namespace MPC.BLL.Controller.Liquid.Board
         }
 
         #endregion 配置，测试
+
+        // Runs on the control-task daemon's thread: the reciprocation blocks while it runs.
+        protected override void OnControlTaskDaemon()
+        {
+            ReciprocationControl();
+        }
 
         internal void ReciprocationControl()
         {
