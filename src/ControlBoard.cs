@@ -52,11 +52,13 @@ namespace MPC.BLL.Controller.Board
         }
 
         /// <summary>
-        /// The user's stop: cancels the running control task and sets the board to measure.
+        /// The user's stop: cancels the running control task, ends the status a finished task left
+        /// shown, and sets the board to measure.
         /// </summary>
         public bool SetMeasure()
         {
             CancelControlTask();
+            _IsTaskStatusShown = false;
             return ControlCommands != null && ControlCommands.SetToMeasure();
         }
 
