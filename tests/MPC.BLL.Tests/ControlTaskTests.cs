@@ -3,6 +3,7 @@ using MPC.DataCenter;
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Xmas12.Core;
 using Xunit;
 
@@ -107,8 +108,10 @@ namespace MPC.BLL.Tests
         }
 
         [Fact]
-        public void AccumulatorRules_CheckRequired_Ranges()
+        public void AccumulatorRules_CheckRequired_Ranges_EventValues()
         {
+            var readings = new List<double>();
+            Board.OnAccumulatorPressureUpdatingEvent += v => { lock (readings) readings.Add(v); };
             Board.UpdateAccumulatorInfo(double.NaN, DateTime.Now);
             Assert.True(Board.IsAccumulatorCheckRequired);
             Assert.False(Board.AccumulatorPressureInWorkRange);
@@ -127,6 +130,14 @@ namespace MPC.BLL.Tests
             Assert.False(Board.AccumulatorPressureInWorkRange);
             Assert.False(Board.AccumulatorInInflationRange);
             Assert.True(Board.Accumulator_Working_PressureIsTooLow);
+
+            // Each subscriber call gets the value that was set, not a later one.
+            WaitFor(() => { lock (readings) return readings.Count == 4; });
+            lock (readings)
+            {
+                Assert.Equal(2, readings.Count(v => v == 350));
+                Assert.Contains(200, readings);
+            }
         }
     }
 }

@@ -1,5 +1,6 @@
 using MPC.BLL.Controller.Enums;
 using System.Collections.Generic;
+using System.Linq;
 using Xmas12.Business.Pressure;
 using Xmas12.Business.PressureModule;
 using Xmas12.Core;
@@ -21,7 +22,7 @@ namespace MPC.BLL.Tests
             Board.OnATMModuleStatusChangedEvent += (pm, isOnline) => { lock (moduleEvents) moduleEvents.Add($"ATM:{isOnline}"); };
 
             Sim["EPMAOnline"] = 1;
-            WaitFor(() => EPM.IsOnline && ((IList<TelveriaPressureModule>)Board.ControlableModules).Contains(EPM));
+            WaitFor(() => EPM.IsOnline && Board.ControlableModules.Contains(EPM));
             Assert.Equal("2.1.0", EPM.SWVersion!.ToString());
 
             Board.ControlCommands!.SetToControl(1000, 0);
