@@ -133,6 +133,7 @@ namespace MPC.BLL.Controller.Liquid.Board
         private System.Threading.Mutex _ControllingModuleChangeMutex = new System.Threading.Mutex(false);
         private Xmas12.Business.Pressure.PressureFunctionalItem? _ChangeToThePressureFunctionalItem = null;
         private LiquidBoardLiveData _InternalLiveData;
+        private readonly object _InternalLiveDataLock = new object();
         private LiquidBoardLiveData _Livedata = default;
         private LiquidBoardLiveDiagnosis _BoardLiveDiagnosis = new LiquidBoardLiveDiagnosis();
 
@@ -359,13 +360,13 @@ namespace MPC.BLL.Controller.Liquid.Board
 
             _IsExitCommunicatingThreadFlag = true;
             // Both wait events are set so blocked threads wake and see their exit flags. Each join
-            // waits only 100 ms, and the references are dropped either way.
+            // waits for its thread to end, so a later StartDaemon never runs beside an old thread.
             _SuspendEvent.Set();
             _IsExitRunningThreadFlag = true;
             _RunningWaitEvent.Set();
-            _RunningThread?.Join(100);
+            _RunningThread?.Join();
             _RunningThread = null;
-            _CommunicatingThread?.Join(100);
+            _CommunicatingThread?.Join();
             _CommunicatingThread = null;
 
             return true;
@@ -435,7 +436,10 @@ namespace MPC.BLL.Controller.Liquid.Board
                 {
                     retryTimes = 0;
                     retryMaxTimes = 0;
-                    _InternalLiveData = f;
+                    lock (_InternalLiveDataLock)
+                    {
+                        _InternalLiveData = f;
+                    }
                     // AutoResetEvent: several sets before the running loop wakes count as one, so
                     // that loop only sees the newest sample.
                     _RunningWaitEvent.Set();
@@ -482,7 +486,11 @@ namespace MPC.BLL.Controller.Liquid.Board
             while (!_IsExitRunningThreadFlag)
             {
                 _RunningWaitEvent.WaitOne();
-                LiquidBoardLiveData iv = _InternalLiveData;
+                LiquidBoardLiveData iv;
+                lock (_InternalLiveDataLock)
+                {
+                    iv = _InternalLiveData;
+                }
                 bool isCtrlModuleChanged = false;
                 bool isCtrlStatusChanged = false;
                 bool isAccumulatorChanged = false;
@@ -954,10 +962,10 @@ namespace MPC.BLL.Controller.Liquid.Board
                             }
 
                             // Only codes 100 and 119 carry an accumulator value, read from the
-                            // text between ":test=" and the next comma.
+                            // text between ";value=" and the next comma.
                             if (errCode == 100 || errCode == 119)
                             {
-                                flag = ":test=";
+                                flag = ";value=";
                                 bidx = testResultMsg.IndexOf(flag);
                                 if (bidx != -1)
                                 {
@@ -1077,11 +1085,13 @@ namespace MPC.BLL.Controller.Liquid.Board
             }
 
             min = p;
+            bool isLeakTestStarted = false;
             int repeatTimes = 2;
             for (int repeatCount = 1; repeatCount <= repeatTimes; ++repeatCount)
             {
                 if (StartProcessTest(ControllerProcessTestType.LeakTestEx))
                 {
+                    isLeakTestStarted = true;
                     int j = 0;
                     // Waits up to 10 x 200 ms for the board to enter TestingLeakage with progress
                     // below 100.
@@ -1118,7 +1128,9 @@ namespace MPC.BLL.Controller.Liquid.Board
                     }
                 }
             }
-            // Reached also when no leak test could be started, and still returns true.
+            // The check fails when the board started no leak test.
+            if (!isLeakTestStarted)
+                return false;
             setProgress(max);
             return true;
         }

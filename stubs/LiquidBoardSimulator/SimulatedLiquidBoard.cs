@@ -242,7 +242,7 @@ namespace LiquidBoardSimulator
                     return string.Empty;
                 case FuncGetProcessDiagnosticMessages:
                     return LeakTestMessage ?? string.Format(CultureInfo.InvariantCulture,
-                        "ERRcode=100:test={0}MPa,time=10.0sec", AccumulatorPressure_kPa / 1000);
+                        "ERRcode=100:OK;value={0}MPa gauge,time=10.0sec", AccumulatorPressure_kPa / 1000);
                 case FuncSetProcessDiagnosticStepState:
                 case FuncSetSwitchTestParameters:
                     return string.Empty;

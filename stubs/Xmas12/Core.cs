@@ -120,10 +120,11 @@ namespace Xmas12.DotNetEx
 {
     public static class XString
     {
-        private static readonly Regex _ValueWithUnit = new Regex(@"^\s*([-+]?(?:\d+\.?\d*|\.\d+)(?:[eE][-+]?\d+)?)\s*(.*?)\s*$");
+        private static readonly Regex _ValueWithUnit = new Regex(@"^\s*([-+]?(?:\d+\.?\d*|\.\d+)(?:[eE][-+]?\d+)?)\s*(\S*)");
 
         /// <summary>
-        /// Splits "0.35MPa" into 0.35 and "MPa". False when the text does not start with a number.
+        /// Splits "0.35MPa gauge" into 0.35 and "MPa": the unit is the first word after the number.
+        /// False when the text does not start with a number.
         /// </summary>
         public static bool ParseValueWithUnitText(string text, out double value, out string unitText)
         {

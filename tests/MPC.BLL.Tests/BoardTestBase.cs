@@ -54,7 +54,7 @@ namespace MPC.BLL.Tests
         {
             Board.OnLivedataUpdating = null;
             Board.StopDaemon();
-            // The daemon's threads are left up to 100 ms to see their exit flags.
+            // Leaves the control-task daemon and the pressure timer time to see that they stopped.
             Thread.Sleep(300);
         }
     }

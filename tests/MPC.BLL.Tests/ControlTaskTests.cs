@@ -87,15 +87,15 @@ namespace MPC.BLL.Tests
             Assert.Contains("01141", Sim.Received);
             Assert.Contains("01171,2", Sim.Received);
             Assert.Contains("01181,2,100.5,200,5", Sim.Received);
-            Assert.StartsWith("ERRcode=100:test=0.35MPa,", message);
+            Assert.StartsWith("ERRcode=100:OK;value=0.35MPa gauge,", message);
         }
 
         [Theory]
-        [InlineData("ERRcode=100:test=0.5MPa,time=3.0sec", 500)]
-        [InlineData("ERRcode=119:BAD Calibrate:test=20Pa,time=38.6sec", 0.02)]
-        [InlineData("ERRcode=100:test=120psx,time=3.0sec", 120)]
-        [InlineData("ERRcode=101:test=0.5MPa,time=3.0sec", 333)]
-        [InlineData("ERRcode=100:test=0.5MPa", 333)]
+        [InlineData("ERRcode=100:OK;value=0.5MPa gauge,time=3.0sec", 500)]
+        [InlineData("ERRcode=119:BAD Calibrate;value=0.01MPa gauge,time=38.6sec", 10)]
+        [InlineData("ERRcode=100:OK;value=120psx gauge,time=3.0sec", 120)]
+        [InlineData("ERRcode=101:BAD Leak;value=0.5MPa gauge,time=3.0sec", 333)]
+        [InlineData("ERRcode=100:OK;value=0.5MPa gauge", 333)]
         public void LeakTestMessage_GivesTheAccumulatorPressure_ForCodes100And119(string message, double expected_kPa)
         {
             Assert.True(Board.Initialize());
