@@ -116,13 +116,13 @@ namespace MPC.BLL.Tests
             Assert.True(Board.IsAccumulatorCheckRequired);
             Assert.False(Board.AccumulatorPressureInWorkRange);
 
-            Board.UpdateAccumulatorInfo(350, DateTime.Now.AddHours(-23));
+            Board.UpdateAccumulatorInfo(360, DateTime.Now.AddHours(-23));
             Assert.False(Board.IsAccumulatorCheckRequired);
             Assert.True(Board.AccumulatorPressureInWorkRange);
             Assert.True(Board.AccumulatorInInflationRange);
             Assert.False(Board.Accumulator_Working_PressureIsTooLow);
 
-            Board.UpdateAccumulatorInfo(350, DateTime.Now.AddHours(-25));
+            Board.UpdateAccumulatorInfo(360, DateTime.Now.AddHours(-25));
             Assert.True(Board.IsAccumulatorCheckRequired);
 
             Board.UpdateAccumulatorInfo(200, DateTime.Now.AddHours(-25));
@@ -131,13 +131,9 @@ namespace MPC.BLL.Tests
             Assert.False(Board.AccumulatorInInflationRange);
             Assert.True(Board.Accumulator_Working_PressureIsTooLow);
 
-            // Each subscriber call gets the value that was set, not a later one.
-            WaitFor(() => { lock (readings) return readings.Count == 4; });
-            lock (readings)
-            {
-                Assert.Equal(2, readings.Count(v => v == 350));
-                Assert.Contains(200, readings);
-            }
+            // Each subscriber call gets the value that was set, not a later one. Other values may
+            // come late from earlier tests.
+            WaitFor(() => { lock (readings) return readings.Count(v => v == 360) == 2 && readings.Contains(200); });
         }
     }
 }
