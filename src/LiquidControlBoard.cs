@@ -472,7 +472,7 @@ namespace MPC.BLL.Controller.Liquid.Board
         float k = 60.1f / 1000000; // 每0.001秒向下走的行程 大概是0.0000601m
         float xe = 55; //液体活塞压缩极限
         int sv_delt = 1 * 1000; //入液阀与排液阀的压力差  单位pa
-        double lastTaget = 0;
+        double lastTarget = 0;
         ControllerRunningStatus lastStatus = (ControllerRunningStatus)(-1);
         #endregion
 
@@ -480,7 +480,7 @@ namespace MPC.BLL.Controller.Liquid.Board
         {
             int defaultSleepMilliseconds = 100;
 
-            ulong xbin = 0;
+            ulong passCount = 0;
             StartPressureChangeCalculatorUpdateTimer();
             PressureFunctionalItem? lastPressureFunctionalItem = null;
             while (!_IsExitRunningThreadFlag)
@@ -559,13 +559,13 @@ namespace MPC.BLL.Controller.Liquid.Board
 
                 // Order must match _InternalModules: index 0 is IPMH at proxy address 0x81, index
                 // 1 is IPML at 0x82.
-                bool[] internalModuleOnlineStatues = new bool[] { Livedata.IPMHOnline, Livedata.IPMLOnline };
-                for (int i = 0; i < internalModuleOnlineStatues.Length; ++i)
+                bool[] internalModuleOnlineStatuses = new bool[] { Livedata.IPMHOnline, Livedata.IPMLOnline };
+                for (int i = 0; i < internalModuleOnlineStatuses.Length; ++i)
                 {
                     TelveriaPressureModule pm = _InternalModules[i];
 
-                    if (internalModuleOnlineStatues[i] != pm.IsOnline)
-                        OnControlModuleOnlineStatusChanging(pm, true, internalModuleOnlineStatues[i],
+                    if (internalModuleOnlineStatuses[i] != pm.IsOnline)
+                        OnControlModuleOnlineStatusChanging(pm, true, internalModuleOnlineStatuses[i],
                             ref _Livedata, (byte)(i == 0 ? 0x81 : 0x82));
                     else if (pm.IsOnline && pm != ControllingModule)
                     {
@@ -689,9 +689,9 @@ namespace MPC.BLL.Controller.Liquid.Board
                 OnFrontDoorDamping(this.Livedata.IsFrontDoorOpened);
 
                 // Diagnosis runs on the first pass and every fifth pass after it.
-                if ((xbin % 5) == 0) this.BoardLiveDiagnosis.Execute(this);
+                if ((passCount % 5) == 0) this.BoardLiveDiagnosis.Execute(this);
                 OnLivedataUpdating?.Invoke(this);
-                xbin++;
+                passCount++;
                 Thread.Sleep(defaultSleepMilliseconds);
             }
         }
@@ -801,12 +801,12 @@ namespace MPC.BLL.Controller.Liquid.Board
         private bool InitializeInternalModules()
         {
             bool isOnline = true, isAtLeastOneModuleOnline = false;
-            bool[] internalModuleOnlineStatues = Livedata.IPMOnlineStatuses;
+            bool[] internalModuleOnlineStatuses = Livedata.IPMOnlineStatuses;
             // Bounded by both lengths so a short status array or module list cannot index past its
             // end.
-            for (int i = 0; i < internalModuleOnlineStatues.Length && i < InternalModules.Count; ++i)
+            for (int i = 0; i < internalModuleOnlineStatuses.Length && i < InternalModules.Count; ++i)
             {
-                bool isToOnline = internalModuleOnlineStatues[i];
+                bool isToOnline = internalModuleOnlineStatuses[i];
                 TelveriaPressureModule pm = InternalModules[i];
 
                 if (isToOnline)
@@ -847,11 +847,11 @@ namespace MPC.BLL.Controller.Liquid.Board
                 {
                     this.Livedata = liveData;
 
-                    bool isAtLeastOnModuleOnline = InitializeInternalModules();
+                    bool isAtLeastOneModuleOnline = InitializeInternalModules();
 
                     InitializeATMModule();
 
-                    if (isAtLeastOnModuleOnline)
+                    if (isAtLeastOneModuleOnline)
                     {
                         //Set Controlling _PressureModule and Controlling Pressure Type 
                         InternalSetCurrentControllingModule(false, Livedata.CurrentCtrlModuleIndex);
@@ -1072,10 +1072,10 @@ namespace MPC.BLL.Controller.Liquid.Board
 
                     // The limit is 500 in gauge mode and 600 in absolute mode. Above it the check
                     // fails.
-                    float pumpRecirculateChackPressure = 500;
+                    float pumpRecirculateCheckPressure = 500;
                     if (Instance.Livedata.CtrllingPressureType == PressureType.Absolute)
-                        pumpRecirculateChackPressure += 100;
-                    if (Instance.Livedata.PumpSourcePressure > pumpRecirculateChackPressure)
+                        pumpRecirculateCheckPressure += 100;
+                    if (Instance.Livedata.PumpSourcePressure > pumpRecirculateCheckPressure)
                     {
                         return false;
                     }
@@ -1261,7 +1261,7 @@ namespace MPC.BLL.Controller.Liquid.Board
 
                         if (Commands.SetValvesStatus(0, 0, 0, 0, 0, 1, 0))
                         {
-                            int tickCount64 = Environment.TickCount;
+                            int tickCount = Environment.TickCount;
                             while (true)
                             {
                                 waitEventIndex = WaitHandle.WaitAny(waitEvents, 500);
@@ -1280,7 +1280,7 @@ namespace MPC.BLL.Controller.Liquid.Board
                                     break;
                                 }
 
-                                if (Environment.TickCount - tickCount64 > 5 * 1000)
+                                if (Environment.TickCount - tickCount > 5 * 1000)
                                 {
                                     break;
                                 }
@@ -1465,7 +1465,7 @@ namespace MPC.BLL.Controller.Liquid.Board
                     double p_supercharge = liveData.SuperchargeFrontPressure;//增压源前端压力
                     // Discharge stroke limit for the downward path. With a start pressure of
                     // 107000: 55 - 107000 * 0.0000601 - 5 = 43.57.
-                    double lowplevlel = xe - (tempExecutePressure) * k - 5; //排液行程
+                    double dischargePistonLevel = xe - (tempExecutePressure) * k - 5; //排液行程
                     switch (step)
                     {
                         case 0:
@@ -1526,7 +1526,7 @@ namespace MPC.BLL.Controller.Liquid.Board
                             if (liveData.CtrlInformationData.VisoClose)
                             {
                                 // Success once the pressure is within 5000 of the saved target.
-                                if (p_out >= lastTaget - 5000)
+                                if (p_out >= lastTarget - 5000)
                                 {
                                     ExtValveTurnOn();
                                     step = 100;
@@ -1544,7 +1544,7 @@ namespace MPC.BLL.Controller.Liquid.Board
                             break;
                         case 4:
                             SetControlRunningStatus(lastStatus, (int)ControllerRunningSubStatus.PowerOnVISO);
-                            if (p_out >= lastTaget - 5000)
+                            if (p_out >= lastTarget - 5000)
                             {
                                 ExtValveTurnOn();
                                 step = 100;
@@ -1579,7 +1579,7 @@ namespace MPC.BLL.Controller.Liquid.Board
                             break;
                         case 13:
                             SetControlRunningStatus(lastStatus, (int)ControllerRunningSubStatus.PressurelowtoIME);
-                            if (p_piston > lowplevlel)
+                            if (p_piston > dischargePistonLevel)
                             {
                                 if (Commands.SetValvesStatus(0, 0, 0, 0, 0, 1f, 0.8f))
                                     step = 14;
@@ -1642,7 +1642,7 @@ namespace MPC.BLL.Controller.Liquid.Board
         {
             if (lastStatus == ControllerRunningStatus.Controlling)
             {
-                ControlCommands.SetToControl((float)lastTaget, 0);
+                ControlCommands.SetToControl((float)lastTarget, 0);
             }
             else if (lastStatus == ControllerRunningStatus.Venting)
             {
@@ -1652,7 +1652,7 @@ namespace MPC.BLL.Controller.Liquid.Board
 
         internal void SaveLastInfo(LiquidBoardLiveData liveData)
         {
-            lastTaget = liveData.Target;
+            lastTarget = liveData.Target;
             lastStatus = Status;
         }
 
