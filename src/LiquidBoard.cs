@@ -25,7 +25,6 @@ namespace MPC.BLL.Controller.Liquid.Board
         public ControllerRunningStatus CtrlStatus;
         public double Target;
         public byte CtrlExecutingProgress;
-        public double AtmReferenceValue;
         public bool IsCtrlModuleChanging;
         public byte CurrentCtrlModuleIndex;
         public bool IsCtrlModuleAuto;

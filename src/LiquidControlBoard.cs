@@ -203,7 +203,7 @@ namespace MPC.BLL.Controller.Liquid.Board
                 Status_Original = _Livedata.CtrlStatus;
                 TargetParams.InternalTargetPressure_kPa_FromLivedata = _Livedata.Target;
                 
-                ControlExecutingProgress_Original = (int)_Livedata.CtrlExecutingProgress;
+                ControlExecutingProgress_Original = _Livedata.CtrlExecutingProgress;
             }
         }
         internal LiquidBoardLiveDiagnosis BoardLiveDiagnosis => _BoardLiveDiagnosis;
@@ -393,8 +393,6 @@ namespace MPC.BLL.Controller.Liquid.Board
         {
             int executeFuncID = 0;
             var shortLivedataType = LiquidBoardLiveDataType.Normal;
-            int retryMaxTimes = 0; //重试次数
-            int retryTimes = 0;
             while (!_IsExitCommunicatingThreadFlag)
             {
                 var tickCount64 = Environment.TickCount64;
@@ -434,8 +432,6 @@ namespace MPC.BLL.Controller.Liquid.Board
                 }
                 if (Commands.GetLiveData(shortLivedataType, out LiquidBoardLiveData f))
                 {
-                    retryTimes = 0;
-                    retryMaxTimes = 0;
                     lock (_InternalLiveDataLock)
                     {
                         _InternalLiveData = f;
@@ -443,10 +439,6 @@ namespace MPC.BLL.Controller.Liquid.Board
                     // AutoResetEvent: several sets before the running loop wakes count as one, so
                     // that loop only sees the newest sample.
                     _RunningWaitEvent.Set();
-                }
-                else
-                {
-                    ++retryTimes;
                 }
 
                 var tickDelt = Environment.TickCount64 - tickCount64;
@@ -493,12 +485,9 @@ namespace MPC.BLL.Controller.Liquid.Board
                 }
                 bool isCtrlModuleChanged = false;
                 bool isCtrlStatusChanged = false;
-                bool isAccumulatorChanged = false;
 
                 // Change flags must be computed before Livedata is replaced, because they compare
                 // the previous sample with the new one.
-                if (Livedata.AtmReferenceValue != iv.AtmReferenceValue)
-                    isAccumulatorChanged = true;
                 if (Livedata.CtrlStatus != iv.CtrlStatus)
                     isCtrlStatusChanged = true;
                 if (Livedata.IsCtrlModuleChanging != iv.IsCtrlModuleChanging ||
@@ -800,7 +789,7 @@ namespace MPC.BLL.Controller.Liquid.Board
 
         private bool InitializeInternalModules()
         {
-            bool isOnline = true, isAtLeastOneModuleOnline = false;
+            bool isAtLeastOneModuleOnline = false;
             bool[] internalModuleOnlineStatuses = Livedata.IPMOnlineStatuses;
             // Bounded by both lengths so a short status array or module list cannot index past its
             // end.
@@ -813,7 +802,7 @@ namespace MPC.BLL.Controller.Liquid.Board
                 {
                     OnControlModuleOnlineStatusChanging(pm, true, isToOnline, ref _Livedata, pm.PMCommParams.Address);
                     if (pm.IsOnline)
-                        isAtLeastOneModuleOnline |= isOnline;
+                        isAtLeastOneModuleOnline = true;
                 }
             }
             return isAtLeastOneModuleOnline;

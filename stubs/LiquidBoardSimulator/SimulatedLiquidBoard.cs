@@ -146,7 +146,7 @@ namespace LiquidBoardSimulator
             {
                 string[] names =
                 {
-                    "CtrllingPressureType", "CtrlStatus", "Target", "CtrlExecutingProgress", "AtmReferenceValue", "IsCtrlModuleChanging",
+                    "CtrllingPressureType", "CtrlStatus", "Target", "CtrlExecutingProgress", "IsCtrlModuleChanging",
                     "CurrentCtrlModuleIndex", "IsCtrlModuleAuto", "SwitchTestSignalLevel", "SwitchingValueType", "SwitchActionValue",
                     "HighBarmometerOnline", "Atmosphere", "IPMHOnline", "IPMLOnline", "EPMAOnline", "IPMH_kPa_InnerPType",
                     "CalibrationData.IPMHRaw_kPa", "CalibrationData.IPMLRaw_kPa", "ExtAPressure", "Pressure", "CurrentCtrlModulePressureRaw",
