@@ -1290,7 +1290,7 @@ namespace MPC.BLL.Controller.Liquid.Board
             if (isOk)
                 setProgress(100);
             else
-                setProgress(105);
+                setProgress((int)ControllerRunningSubStatus.StopByExecutedFailed);
 
             return isOk;
         }
@@ -1603,11 +1603,11 @@ namespace MPC.BLL.Controller.Liquid.Board
                         // failure. ReciprocationStateCode holds 1000 on success and a 2xxx code
                         // for the failure point.
                         case 100:
-                            SetControlRunningStatus(lastStatus, 100);
+                            SetControlRunningStatus(lastStatus, (int)ControllerRunningSubStatus.ExecutedOK);
                             return new ControlTaskResult(ctrlTaskData.TaskId, XResult.Success);
                         case 105:
                         default:
-                            SetControlRunningStatus(lastStatus, 105);
+                            SetControlRunningStatus(lastStatus, (int)ControllerRunningSubStatus.StopByExecutedFailed);
                             return new ControlTaskResult(ctrlTaskData.TaskId, XResult.Failed_By_Execute);
                     }
                     // Each step is re-evaluated every 100 ms. A signalled WaitEvent cancels the
