@@ -248,7 +248,7 @@ namespace MPC.BLL.Controller.Liquid.Board
 
         #endregion PressureModules
 
-        #region DAEMON
+        #region 方法
 
         /// <summary>
         /// 控制模块(内部或外部)的切换
@@ -512,7 +512,7 @@ namespace MPC.BLL.Controller.Liquid.Board
 
                 #endregion
 
-                #region _Checking Control Module Changed
+                #region Checking Control Module Changed
 
                 if (isCtrlModuleChanged)
                 {
@@ -529,7 +529,7 @@ namespace MPC.BLL.Controller.Liquid.Board
 
                 #endregion
 
-                #region _ATMModule
+                #region ATMModule
 
                 bool toOnline = Livedata.HighBarmometerOnline;
 
@@ -544,7 +544,7 @@ namespace MPC.BLL.Controller.Liquid.Board
 
                 #endregion
 
-                #region Internal _PressureModules
+                #region Internal PressureModules
 
                 // Order must match _InternalModules: index 0 is IPMH at proxy address 0x81, index
                 // 1 is IPML at 0x82.
@@ -842,7 +842,7 @@ namespace MPC.BLL.Controller.Liquid.Board
 
                     if (isAtLeastOneModuleOnline)
                     {
-                        //Set Controlling _PressureModule and Controlling Pressure Type 
+                        //Set Controlling PressureModule and Controlling Pressure Type 
                         InternalSetCurrentControllingModule(false, Livedata.CurrentCtrlModuleIndex);
                     }
                     isOK = true;
@@ -992,7 +992,7 @@ namespace MPC.BLL.Controller.Liquid.Board
         }
 
 
-        #region _Checking Accumulator
+        #region Checking Accumulator
 
         /// <summary>
         /// 检查Accumulator的压力
@@ -1169,7 +1169,7 @@ namespace MPC.BLL.Controller.Liquid.Board
 
             return false;
         }
-        #endregion _Checking Accumulator
+        #endregion Checking Accumulator
 
         #region AuxiliaryliquidsuctionTask
 
